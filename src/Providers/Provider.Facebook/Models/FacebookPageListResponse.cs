@@ -1,0 +1,6 @@
+namespace Provider.Facebook.Models;
+
+internal sealed class FacebookPageListResponse
+{
+    public List<ManagedPageDto> Data { get; init; } = [];
+}
