@@ -1,12 +1,25 @@
+using FakeGraphApi;
+
 namespace Provider.Facebook.Tests;
 
 public sealed class FacebookAuthServiceTests
 {
+    private readonly FakeGraphApiHandler graph = new("app-1", "secret-1");
+    private readonly FakeGraphUser user;
+    private readonly FakeGraphPage page;
+    private readonly FacebookAuthService service;
+
+    public FacebookAuthServiceTests()
+    {
+        user = graph.AddUser("short-1");
+        page = graph.AddPage(user, "Bakery");
+        service = new FacebookAuthService(
+            new HttpClient(graph) { BaseAddress = new Uri("https://graph.facebook.com/v26.0/") });
+    }
+
     [Fact]
     public void CreateAuthorizationUri_CarriesAppScopesAndState_AndRefusesBlankAppId()
     {
-        var service = new FacebookAuthService(new HttpClient());
-
         var uri = service.CreateAuthorizationUri("1234", "state 1");
 
         Assert.Equal("https://www.facebook.com/v26.0/dialog/oauth", uri.GetLeftPart(UriPartial.Path));
@@ -18,5 +31,44 @@ public sealed class FacebookAuthServiceTests
         Assert.Contains("response_type=token", uri.Query);
         Assert.Contains("state=state%201", uri.Query);
         Assert.Throws<ArgumentException>(() => service.CreateAuthorizationUri(" ", "state"));
+    }
+
+    [Fact]
+    public async Task ExchangeAccessTokenAsync_ReturnsTheLongLivedTokenAndThePages()
+    {
+        var (token, pages) = await service.ExchangeAccessTokenAsync("short-1", "app-1", "secret-1");
+
+        Assert.Equal(user.LongLivedTokens.Single(), token);
+        var managed = Assert.Single(pages);
+        Assert.Equal((page.Id, "Bakery", page.AccessToken), (managed.Id, managed.Name, managed.AccessToken));
+    }
+
+    [Fact]
+    public async Task ExchangeAccessTokenAsync_CarriesGraphsErrorMessage_ForAWrongSecret()
+    {
+        var error = await Assert.ThrowsAsync<HttpRequestException>(
+            () => service.ExchangeAccessTokenAsync("short-1", "app-1", "wrong"));
+
+        Assert.Contains("Error validating client secret.", error.Message);
+        Assert.Empty(user.LongLivedTokens);
+    }
+
+    [Fact]
+    public async Task GetManagedPagesAsync_ReturnsThePagesWithTheirTokens()
+    {
+        var managed = Assert.Single(await service.GetManagedPagesAsync("short-1"));
+
+        Assert.Equal((page.Id, page.AccessToken), (managed.Id, managed.AccessToken));
+    }
+
+    [Fact]
+    public async Task HasPageReadEngagementPermissionAsync_IsTrueOnlyWhenGranted()
+    {
+        user.Permissions["pages_show_list"] = "granted";
+        user.Permissions["pages_read_engagement"] = "declined";
+        Assert.False(await service.HasPageReadEngagementPermissionAsync("short-1"));
+
+        user.Permissions["pages_read_engagement"] = "granted";
+        Assert.True(await service.HasPageReadEngagementPermissionAsync("short-1"));
     }
 }
