@@ -1,5 +1,3 @@
-using System.Linq;
-using System.Net.Http.Json;
 using Provider.Facebook.Models;
 
 namespace Provider.Facebook;
@@ -149,7 +147,7 @@ public sealed class FacebookAuthService
     {
         try
         {
-            var error = System.Text.Json.JsonSerializer.Deserialize<FacebookErrorResponse>(
+            var error = System.Text.Json.JsonSerializer.Deserialize(
                 body,
                 FacebookJsonContext.Default.FacebookErrorResponse);
 
